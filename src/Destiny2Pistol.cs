@@ -135,7 +135,7 @@ public class CryErosionDriver : MonoBehaviour
     private void Apply(bool force)
     {
         float clamped = Mathf.Clamp01(Burn);
-        if (!force && Mathf.Approximately(clamped, _lastApplied))
+        if (!force && clamped == _lastApplied)
         {
             return;
         }

@@ -98,7 +98,7 @@ namespace UnityEngine
         // Nothing renders here, so no camera is ever the one rendering.
         public static Camera current => null;
 
-        public static Camera[] allCameras => UnityHost.Active<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
+        public static Camera[] allCameras => UnityHost.Enabled<Camera>();
     }
 
     public enum ParticleSystemStopBehavior

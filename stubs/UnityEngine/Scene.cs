@@ -303,14 +303,14 @@ namespace UnityEngine
         internal static T[] Active<T>() where T : Component =>
             m_components.OfType<T>().Where(c => c.gameObject.activeInHierarchy).ToArray();
 
+        internal static T[] Enabled<T>() where T : Behaviour =>
+            m_components.OfType<T>().Where(b => b.isActiveAndEnabled).ToArray();
+
         private static void Send(string methodName)
         {
-            foreach (Behaviour behaviour in Active<Behaviour>())
+            foreach (Behaviour behaviour in Enabled<Behaviour>())
             {
-                if (behaviour.isActiveAndEnabled)
-                {
-                    behaviour.SendMessage(methodName);
-                }
+                behaviour.SendMessage(methodName);
             }
         }
     }

@@ -357,9 +357,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                         var localDir = entry.Axis.sqrMagnitude > 1e-6f
                             ? entry.Axis.normalized
                             : Vector3.up;
-                        var entryDecayScaled = entry.Decay;
-                        var decayTerm = entryDecayScaled > 0f
-                            ? 1f / (entryDecayScaled * entryDecayScaled)
+                        var decayTerm = entry.Decay > 0f
+                            ? 1f / (entry.Decay * entry.Decay)
                             : 0f;
 
                         // Field direction from particle to source; with

@@ -190,10 +190,10 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
 
         if (HasBeam) {
             // Cache the beam endpoints once at Awake.
-            var srcT = Beam.SourceTransform != null ? Beam.SourceTransform.position : transform.position;
-            var dstT = Beam.DestTransform != null ? Beam.DestTransform.position : transform.position;
-            beamSourceWorld = srcT + Beam.SourceOffset;
-            beamDestWorld = dstT + Beam.DestOffset;
+            var srcPos = Beam.SourceTransform != null ? Beam.SourceTransform.position : transform.position;
+            var dstPos = Beam.DestTransform != null ? Beam.DestTransform.position : transform.position;
+            beamSourceWorld = srcPos + Beam.SourceOffset;
+            beamDestWorld = dstPos + Beam.DestOffset;
 
             if (Beam.HasLine) {
                 var lr = GetComponent<LineRenderer>();
@@ -253,7 +253,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
             var got = Ps.GetParticles(buffer);
 
             // World rotation of the shape, with the authored aim removed.
-            var aw = transform.rotation * _inverseShapeAim;
+            var shapeRot = transform.rotation * _inverseShapeAim;
 
             var beamDelta = HasBeam ? (beamDestWorld - beamSourceWorld) : Vector3.zero;
 
@@ -261,7 +261,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
             // axis appear to point along the camera's up. The angle is the
             // same for all alive particles.
             var hasAlign = false;
-            var alignYaw = 0f;
+            var alignAngle = 0f;
             if (HasAlignRotation) {
                 var viewCam = ResolveViewerCamera();
                 if (viewCam != null) {
@@ -273,7 +273,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                         var raw = Vector3.Angle(viewTx.up, target);
                         var sign = Mathf.Sign(Vector3.Dot(viewTx.forward,
                             Vector3.Cross(viewTx.up, target)));
-                        alignYaw = raw * sign;
+                        alignAngle = raw * sign;
                         hasAlign = true;
                     }
                 }
@@ -319,7 +319,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                             var scale = curve != null
                                 ? curve.Evaluate(u)
                                 : Mathf.Lerp(LocationOffsets[k].ScaleMin, LocationOffsets[k].ScaleMax, u);
-                            pos += aw * LocationOffsets[k].Direction * scale;
+                            pos += shapeRot * LocationOffsets[k].Direction * scale;
                         }
                     }
                 }
@@ -341,7 +341,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                                 VelocityExtras[k].SpeedMin,
                                 VelocityExtras[k].SpeedMax,
                                 m);
-                            vel += aw * localDir * vxMag;
+                            vel += shapeRot * localDir * vxMag;
                         }
                     }
                 }
@@ -366,7 +366,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                         // source axis instead.
                         Vector3 dirVec;
                         if (entry.UseAxis) {
-                            var axisWorld = aw * localDir;
+                            var axisWorld = shapeRot * localDir;
                             var toParticle = pos - sourcePos;
                             var along = Vector3.Dot(axisWorld, toParticle);
                             dirVec = (sourcePos + axisWorld * along) - pos;
@@ -410,7 +410,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                         var localAxis = entry.Axis.sqrMagnitude > 1e-6f
                             ? entry.Axis.normalized
                             : Vector3.up;
-                        var axisWorld = aw * localAxis;
+                        var axisWorld = shapeRot * localAxis;
                         var decayTerm = entry.Decay > 0f ? 1f / (entry.Decay * entry.Decay) : 0f;
 
                         var toParticle = pos - axisOrigin;
@@ -441,7 +441,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
                 if (hasAlign) {
                     // Override the particle rotation with the camera-aligned
                     // angle computed in the pre-pass.
-                    buffer[i].rotation = alignYaw;
+                    buffer[i].rotation = alignAngle;
                 }
 
                 buffer[i].position = pos;
@@ -508,8 +508,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
             var psi = u2 * 2f * Mathf.PI;
             return new Vector3(r * Mathf.Cos(psi), r * Mathf.Sin(psi), z);
         }
-        var tMin = halfAngleDeg * Mathf.Deg2Rad;
-        var cosMin = Mathf.Cos(tMin);
+        var halfAngleRad = halfAngleDeg * Mathf.Deg2Rad;
+        var cosMin = Mathf.Cos(halfAngleRad);
         // cos(t) is uniform on [cosMin, 1]
         var cosT = Mathf.Lerp(cosMin, 1f, u1);
         var sinT = Mathf.Sqrt(Mathf.Max(0f, 1f - cosT * cosT));

@@ -192,7 +192,7 @@ namespace GarlaTro.Breech
     //  the edge.
     //
     //  It also retracts unconditionally when shouldering is gone, the virtual
-    //  stock is off, EditMode2 is on, a bipod is active, or the firearm is
+    //  stock is off, UseGunRigMode2 is on, a bipod is active, or the firearm is
     //  un-held / held pivot-locked / not aimed at an enabled scope.
     // =====================================================================
     [RequireComponent(typeof(FVRFireArm))]
@@ -375,7 +375,7 @@ namespace GarlaTro.Breech
                 : SightState.Unavailable;
             bool onScope = state == SightState.OnScope;
 
-            // recoil: the stock script slams m_StockPos forward; do not chase that.
+            // recoil: the stock script slams StockPos forward; do not chase that.
             if (Mathf.Abs(Firearm.m_recoilLinearZ) > RecoilKickThreshold)
             {
                 m_freezeUntil = Time.time + RecoilFreezeTime;
@@ -485,7 +485,7 @@ namespace GarlaTro.Breech
         {
             if (m_hasBase && Firearm != null && Firearm.StockPos != null)
             {
-                // +z of m_StockPos = away from face; +ve m_curAdjust = that.
+                // +z of StockPos = away from face; +ve m_curAdjust = that.
                 Firearm.StockPos.localPosition = m_baseStockLocalPos
                                                  + new Vector3(0f, 0f, m_curAdjust);
             }
